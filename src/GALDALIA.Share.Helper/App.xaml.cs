@@ -16,7 +16,7 @@ namespace GALDALIA.Share.Helper
 {
     public partial class App : Application
     {
-        private static readonly string LogFile = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BC.Share.Helper", "app.log");
+        private static readonly string LogFile = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GALDALIA.Share.Helper", "app.log");
         private static readonly object LogLock = new object();
         private static void Log(string msg)
         {

@@ -21,12 +21,12 @@ namespace GALDALIA.Share.Helper.Services
             _settingsService = settingsService;
         }
 
-        public (long TotalSizeBytes, int FileCount) ScanPath(string path)
+        public (long TotalBytes, int TotalFiles) ScanPath(string path)
         {
             return ScanPaths(new[] { path });
         }
 
-        public (long TotalSizeBytes, int FileCount) ScanPaths(IEnumerable<string> paths)
+        public (long TotalBytes, int TotalFiles) ScanPaths(IEnumerable<string> paths)
         {
             if (paths == null) return (0L, 0);
             long totalSize = 0L;

@@ -1,0 +1,11 @@
+using GALDALIA.Share.Helper.Models;
+
+namespace GALDALIA.Share.Helper.Services
+{
+    public interface ISettingsStorageService
+    {
+        AppSettings LoadSettings();
+
+        void SaveSettings(AppSettings settings);
+    }
+}
