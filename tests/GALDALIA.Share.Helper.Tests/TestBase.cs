@@ -22,6 +22,19 @@ namespace GALDALIA.Share.Helper.Tests
             AppDataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GALDALIA.Share.Helper");
         }
 
+        /// <summary>
+        /// A file of pseudo-random bytes under the test's folder
+        /// </summary>
+        protected string MakeFile(string relativePath, int size)
+        {
+            string path = Path.Combine(Root, "files", relativePath);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            var bytes = new byte[size];
+            new Random(size).NextBytes(bytes);
+            File.WriteAllBytes(path, bytes);
+            return path;
+        }
+
         public virtual void Dispose()
         {
             try { Directory.Delete(Root, true); } catch { }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -477,9 +478,9 @@ namespace GALDALIA.Share.Helper.Services
             {
                 info.FileCount = fcInt;
             }
-            else if (dict.TryGetValue("files", out var filesObj) && filesObj is object[] filesArr)
+            else if (dict.TryGetValue("files", out var filesObj) && filesObj is ArrayList filesArr)
             {
-                info.FileCount = filesArr.Length;
+                info.FileCount = filesArr.Count;
             }
 
             // Защита паролем/лимит просмотров: берём прямой ключ, иначе ищем внутри объекта "security".
@@ -547,8 +548,8 @@ namespace GALDALIA.Share.Helper.Services
                 var dict = JsonHelper.DeserializeDictionary(responseBody);
                 if (dict != null && dict.TryGetValue("message", out var messageObj) && messageObj != null)
                 {
-                    if (messageObj is object[] messages)
-                        return string.Join("; ", messages.Where(m => m != null).Select(m => m.ToString()));
+                    if (messageObj is ArrayList messages)
+                        return string.Join("; ", messages.Cast<object>().Where(m => m != null).Select(m => m.ToString()));
                     return messageObj.ToString();
                 }
             }
