@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using GALDALIA.Share.Helper.Models;
 using GALDALIA.Share.Helper.Services;
+using GALDALIA.Share.Helper.ViewModels;
 
 namespace GALDALIA.Share.Helper.Tests
 {
@@ -56,6 +57,12 @@ namespace GALDALIA.Share.Helper.Tests
             };
             return Upload.UploadItemAsync(task, new SyncProgress(onProgress ?? (p => { })), token);
         }
+
+        /// <summary>
+        /// The main window's view model, built as App builds it
+        /// </summary>
+        public MainViewModel CreateMainViewModel() =>
+            new MainViewModel(Upload, new HistoryStorageService(), Settings, Auth, new ContextMenuService(), new AutoStartService(), Api);
 
         public void Dispose() => Auth.Dispose();
 
