@@ -230,7 +230,7 @@ app.MapPost("/api/shares/{id}/files", async (string id, string? name, int chunkI
         store.Chunked.TryGetValue(fileId, out Chunked? upload);
         int expected = upload?.NextIndex ?? 0;
         if (chunkIndex != expected || totalChunks < 1 || chunkIndex >= totalChunks) return Error(400, $"Expected chunk {expected}");
-        upload ??= store.Chunked[fileId] = new Chunked(id, name!);
+        upload ??= store.Chunked[fileId] = new Chunked(name!);
         upload.Data.Write(data);
         upload.NextIndex++;
         if (upload.NextIndex == totalChunks)
@@ -410,7 +410,7 @@ record Multipart(string ShareId, string FileId, string Name, int TotalChunks)
     public Dictionary<int, byte[]> Parts { get; } = new();
 }
 
-record Chunked(string ShareId, string Name)
+record Chunked(string Name)
 {
     public int NextIndex { get; set; }
     public MemoryStream Data { get; } = new();
