@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -6,6 +7,7 @@ using System.Threading.Tasks;
 using GALDALIA.Share.Helper.Models;
 using GALDALIA.Share.Helper.Services;
 using GALDALIA.Share.Helper.ViewModels;
+using GALDALIA.Share.Helper.Views;
 using Xunit;
 
 namespace GALDALIA.Share.Helper.Tests
@@ -150,6 +152,31 @@ namespace GALDALIA.Share.Helper.Tests
                 vm.ClearHistoryCommand.Execute(null);
                 Assert.Empty(vm.History);
                 Assert.Empty(storage.LoadHistory());
+            }
+        }
+
+        [Fact]
+        public void SavedShareSettings_RenameHistoryItem_AndPutAFreshRowAtItsPlace()
+        {
+            var storage = new HistoryStorageService();
+            storage.AddHistoryItem(new UploadHistoryItem { Id = "a", Name = "a", ShareUrl = "http://localhost/share/a", UploadDate = System.DateTime.Now.AddMinutes(-1) });
+            storage.AddHistoryItem(new UploadHistoryItem { Id = "b", Name = "b", ShareUrl = "http://localhost/share/b", UploadDate = System.DateTime.Now });
+
+            using (var client = new Client("http://127.0.0.1:9"))
+            {
+                MainViewModel vm = client.CreateMainViewModel();
+                UploadHistoryItem item = vm.History[1];
+                var changes = new List<string>();
+                vm.History.CollectionChanged += (s, e) => changes.Add(e.Action + " " + (e.Action == NotifyCollectionChangedAction.Add ? e.NewStartingIndex : e.OldStartingIndex));
+                var expires = new System.DateTime(2030, 1, 2, 3, 4, 0);
+
+                vm.ApplyShareSettings(item, new ShareSettingsResult { NameChanged = true, Info = new ShareManagementInfo { Name = "renamed", Expiration = expires } });
+
+                Assert.Equal(new[] { "Remove 1", "Add 1" }, changes);
+                Assert.Equal(new[] { "b", "renamed" }, vm.History.Select(h => h.Name));
+                UploadHistoryItem stored = storage.LoadHistory().Single(h => h.Id == "a");
+                Assert.Equal("renamed", stored.Name);
+                Assert.Equal(expires, stored.ExpiresAt);
             }
         }
     }

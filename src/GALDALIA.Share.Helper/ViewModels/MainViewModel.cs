@@ -264,7 +264,14 @@ namespace GALDALIA.Share.Helper.ViewModels
                 return;
             }
 
-            ShareSettingsResult result = ShareSettingsWindow.ShowDialogFor(_apiService, _authService, item.ResolvedShareId);
+            ApplyShareSettings(item, ShareSettingsWindow.ShowDialogFor(_apiService, _authService, item.ResolvedShareId));
+        }
+
+        /// <summary>
+        /// Сохранённые в окне управления имя и срок переносятся в строку истории
+        /// </summary>
+        public void ApplyShareSettings(UploadHistoryItem item, ShareSettingsResult result)
+        {
             if (result == null)
             {
                 return;
@@ -277,11 +284,12 @@ namespace GALDALIA.Share.Helper.ViewModels
             item.ExpiresAt = result.Info.Expiration;
             _historyService.UpdateHistoryItem(item);
 
-            // Строка истории перерисовывается заменой элемента
+            // Строка истории перерисовывается: элемент вынимается и вставляется на то же место
             int index = History.IndexOf(item);
             if (index >= 0)
             {
-                History[index] = item;
+                History.RemoveAt(index);
+                History.Insert(index, item);
             }
         }
 
