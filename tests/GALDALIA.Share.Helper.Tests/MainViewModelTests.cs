@@ -136,9 +136,7 @@ namespace GALDALIA.Share.Helper.Tests
         [Fact]
         public void History_IsLoadedAtStart_OneRemoved_ThenAllCleared()
         {
-            var storage = new HistoryStorageService();
-            storage.AddHistoryItem(new UploadHistoryItem { Id = "a", Name = "a", ShareUrl = "http://localhost/share/a", UploadDate = System.DateTime.Now.AddMinutes(-1) });
-            storage.AddHistoryItem(new UploadHistoryItem { Id = "b", Name = "b", ShareUrl = "http://localhost/share/b", UploadDate = System.DateTime.Now });
+            HistoryStorageService storage = StoreHistoryAThenB();
 
             using (var client = new Client("http://127.0.0.1:9"))
             {
@@ -158,9 +156,7 @@ namespace GALDALIA.Share.Helper.Tests
         [Fact]
         public void SavedShareSettings_RenameHistoryItem_AndPutAFreshRowAtItsPlace()
         {
-            var storage = new HistoryStorageService();
-            storage.AddHistoryItem(new UploadHistoryItem { Id = "a", Name = "a", ShareUrl = "http://localhost/share/a", UploadDate = System.DateTime.Now.AddMinutes(-1) });
-            storage.AddHistoryItem(new UploadHistoryItem { Id = "b", Name = "b", ShareUrl = "http://localhost/share/b", UploadDate = System.DateTime.Now });
+            HistoryStorageService storage = StoreHistoryAThenB();
 
             using (var client = new Client("http://127.0.0.1:9"))
             {
@@ -178,6 +174,17 @@ namespace GALDALIA.Share.Helper.Tests
                 Assert.Equal("renamed", stored.Name);
                 Assert.Equal(expires, stored.ExpiresAt);
             }
+        }
+
+        /// <summary>
+        /// history.db with "a" and then, a minute later, "b"
+        /// </summary>
+        private static HistoryStorageService StoreHistoryAThenB()
+        {
+            var storage = new HistoryStorageService();
+            storage.AddHistoryItem(new UploadHistoryItem { Id = "a", Name = "a", ShareUrl = "http://localhost/share/a", UploadDate = System.DateTime.Now.AddMinutes(-1) });
+            storage.AddHistoryItem(new UploadHistoryItem { Id = "b", Name = "b", ShareUrl = "http://localhost/share/b", UploadDate = System.DateTime.Now });
+            return storage;
         }
     }
 }
