@@ -405,6 +405,11 @@ namespace GALDALIA.Share.Helper
                     _trayManager?.ShowNotification("BC.Share", "Приложение продолжает работать в системном трее. Чтобы закрыть полностью, нажмите «Выход» в меню трея.", System.Windows.Forms.ToolTipIcon.Info, 3000);
                 }
             }
+            else
+            {
+                _isExplicitExit = true;
+                Shutdown();
+            }
         }
 
         private void ExitApplication()

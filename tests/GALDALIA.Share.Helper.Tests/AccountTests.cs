@@ -23,6 +23,9 @@ namespace GALDALIA.Share.Helper.Tests
 
                 Assert.True((await client.Auth.LoginAsync("alice", "password123")).Success);
                 Assert.Equal("alice@test.local", client.Auth.CurrentUser.Email);
+                string refreshToken = client.Auth.CurrentUser.RefreshToken;
+                Assert.NotNull(await client.Auth.GetValidAccessTokenAsync(forceRefresh: true));
+                Assert.NotEqual(refreshToken, client.Auth.CurrentUser.RefreshToken);
                 await client.UploadAsync(MakeFile("a.bin", 1000));
                 await client.Auth.RefreshProfileAsync();
                 Assert.Equal(1000, client.Auth.CurrentUser.UsedStorageBytes);

@@ -111,6 +111,11 @@ namespace GALDALIA.Share.Helper.Tests
                 Assert.True(vm.NameChanged);
                 Assert.Equal("New name", result.Name);
                 Assert.Equal("New name", (await client.Api.GetRemoteSharesAsync()).Shares.Single().Name);
+
+                saved = new TaskCompletionSource<ShareManagementInfo>();
+                vm.Name = "Second name";
+                vm.SaveCommand.Execute(null);
+                Assert.Equal(result.Expiration, (await saved.Task).Expiration);
             }
         }
     }

@@ -438,10 +438,11 @@ namespace GALDALIA.Share.Helper.Services
         {
             if (!_currentUser.IsLoggedIn || string.IsNullOrEmpty(_currentUser.RefreshToken)) return false;
 
+            string tokenBeforeWait = _currentUser.AuthToken;
             await _refreshLock.WaitAsync();
             try
             {
-                if (!IsJwtTokenExpiringSoon(_currentUser.AuthToken, 60))
+                if (_currentUser.AuthToken != tokenBeforeWait && !IsJwtTokenExpiringSoon(_currentUser.AuthToken, 60))
                 {
                     return true;
                 }

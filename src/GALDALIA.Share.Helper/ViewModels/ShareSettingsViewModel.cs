@@ -306,6 +306,7 @@ namespace GALDALIA.Share.Helper.ViewModels
             MaxViewsText = info.MaxViews.HasValue ? info.MaxViews.Value.ToString() : string.Empty;
             NewPassword = string.Empty;
             RemovePassword = false;
+            SelectedExpiration = ExpirationOptions.Count > 0 ? ExpirationOptions[0] : null;
 
             OnPropertyChanged(nameof(ShareUrl));
             OnPropertyChanged(nameof(HeaderName));
