@@ -14,7 +14,7 @@ namespace GALDALIA.Share.Helper.Services
     {
         private static readonly JavaScriptSerializer _serializer = new JavaScriptSerializer
         {
-            MaxJsonLength = 2147483647 // 2 GB max read length limit
+            MaxJsonLength = int.MaxValue
         };
 
         /// <summary>
