@@ -382,8 +382,7 @@ namespace GALDALIA.Share.Helper.Services
                     }
 
                     // Досчитываем остаток прогресса, если ProgressByteArrayContent не отрапортовал об этом
-                    long finalSentInChunk = bytesRead;
-                    long deltaRemaining = finalSentInChunk - lastSentInChunk;
+                    long deltaRemaining = bytesRead - lastSentInChunk;
                     if (deltaRemaining > 0)
                     {
                         onChunkDelta(deltaRemaining);
@@ -508,10 +507,10 @@ namespace GALDALIA.Share.Helper.Services
                     var result = new InitUploadResult();
                     if (resultDict != null)
                     {
-                        if (resultDict.TryGetValue("directToS3", out var d2s3) && d2s3 is bool b_d2s3)
-                            result.DirectToS3 = b_d2s3;
-                        if (resultDict.TryGetValue("uploadId", out var uId) && uId != null)
-                            result.UploadId = uId.ToString();
+                        if (resultDict.TryGetValue("directToS3", out var directToS3Obj) && directToS3Obj is bool directToS3)
+                            result.DirectToS3 = directToS3;
+                        if (resultDict.TryGetValue("uploadId", out var uploadIdObj) && uploadIdObj != null)
+                            result.UploadId = uploadIdObj.ToString();
                         if (resultDict.TryGetValue("urls", out var urlsObj))
                         {
                             if (urlsObj is ArrayList arr)
