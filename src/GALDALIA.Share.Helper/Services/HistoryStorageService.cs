@@ -80,15 +80,10 @@ namespace GALDALIA.Share.Helper.Services
                 }
             }
 
-            var add = new SQLiteCommand("ALTER TABLE upload_history ADD COLUMN " + columnName + " " + columnType + ";", conn);
-            try
+            using (var add = new SQLiteCommand("ALTER TABLE upload_history ADD COLUMN " + columnName + " " + columnType + ";", conn))
             {
                 add.ExecuteNonQuery();
                 AppLogger.Log("[SQLite] Added missing column '" + columnName + "' to upload_history");
-            }
-            finally
-            {
-                add.Dispose();
             }
         }
 
@@ -284,19 +279,14 @@ namespace GALDALIA.Share.Helper.Services
                             cmd.ExecuteNonQuery();
 
                             // 保持最多最近 500 条
-                            var trimCmd = new SQLiteCommand(@"
+                            using (var trimCmd = new SQLiteCommand(@"
                         DELETE FROM upload_history 
                         WHERE id NOT IN (
                             SELECT id FROM upload_history ORDER BY upload_date DESC LIMIT 500
                         );
-                    ", conn);
-                            try
+                    ", conn))
                             {
                                 trimCmd.ExecuteNonQuery();
-                            }
-                            finally
-                            {
-                                trimCmd.Dispose();
                             }
                         }
                     }
