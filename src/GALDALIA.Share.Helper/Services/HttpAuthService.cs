@@ -42,7 +42,7 @@ namespace GALDALIA.Share.Helper.Services
                 {
                     _currentUser = loaded;
                     // Background initialization: do NOT block the constructor/UI thread with network requests.
-                    System.Threading.Tasks.Task.Run(async () =>
+                    Task.Run(async () =>
                     {
                         if (IsJwtTokenExpiringSoon(_currentUser.AuthToken, 30))
                         {
@@ -181,13 +181,12 @@ namespace GALDALIA.Share.Helper.Services
                             return (false, "Сервер не вернул токен доступа.");
                         }
 
-                        string normalizedToken = accessToken!;
                         string extractedRefreshToken = ExtractRefreshToken(response, dict);
 
                         _currentUser = new UserProfile
                         {
                             IsLoggedIn = true,
-                            AuthToken = normalizedToken,
+                            AuthToken = accessToken,
                             RefreshToken = extractedRefreshToken,
                             Username = usernameOrEmail.Contains("@") ? usernameOrEmail.Split('@')[0] : usernameOrEmail,
                             Email = usernameOrEmail.Contains("@") ? usernameOrEmail : usernameOrEmail + "@local",
@@ -196,7 +195,7 @@ namespace GALDALIA.Share.Helper.Services
                         };
 
                         // Fetch updated profile using helper wrapper
-                        await FetchProfileInternalAsync(apiUrl, normalizedToken);
+                        await FetchProfileInternalAsync(apiUrl, accessToken);
 
                         JsonHelper.SaveToFile(_sessionFilePath, _currentUser);
                         AuthStateChanged?.Invoke(this, _currentUser);
@@ -268,13 +267,12 @@ namespace GALDALIA.Share.Helper.Services
 
                         if (!string.IsNullOrEmpty(accessToken))
                         {
-                            string normalizedToken = accessToken!;
                             string extractedRefreshToken = ExtractRefreshToken(response, dict);
                             
                             _currentUser = new UserProfile
                             {
                                 IsLoggedIn = true,
-                                AuthToken = normalizedToken,
+                                AuthToken = accessToken,
                                 RefreshToken = extractedRefreshToken,
                                 Username = username,
                                 Email = email,
@@ -282,7 +280,7 @@ namespace GALDALIA.Share.Helper.Services
                                 TotalStorageQuotaBytes = 15L * 1024 * 1024 * 1024
                             };
 
-                            await FetchProfileInternalAsync(apiUrl, normalizedToken);
+                            await FetchProfileInternalAsync(apiUrl, accessToken);
                             JsonHelper.SaveToFile(_sessionFilePath, _currentUser);
                             AuthStateChanged?.Invoke(this, _currentUser);
 
