@@ -487,11 +487,9 @@ namespace GALDALIA.Share.Helper.ViewModels
             string question = "Остановить раздачу «" + HeaderName + "»?\n\n"
                 + "Ссылка перестанет открываться, а файлы будут удалены сервером при очистке.";
 
-            string title = "Остановка раздачи";
-
             var confirm = System.Windows.MessageBox.Show(
                 question,
-                title,
+                "Остановка раздачи",
                 System.Windows.MessageBoxButton.YesNo,
                 System.Windows.MessageBoxImage.Warning);
 

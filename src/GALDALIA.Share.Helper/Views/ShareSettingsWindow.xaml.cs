@@ -51,7 +51,7 @@ namespace GALDALIA.Share.Helper.Views
             catch (Exception ex)
             {
                 // Owner = MainWindow is nice-to-have; if it fails the dialog is still usable.
-                GALDALIA.Share.Helper.Services.AppLogger.Log("[ShareSettingsWindow] Could not set owner window: " + ex.Message);
+                AppLogger.Log("[ShareSettingsWindow] Could not set owner window: " + ex.Message);
             }
             win.ShowDialog();
 
