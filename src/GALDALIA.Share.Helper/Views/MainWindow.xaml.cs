@@ -14,7 +14,7 @@ namespace GALDALIA.Share.Helper.Views
         public bool Invert { get; set; } = false;
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            bool b = (value is bool bVal) ? bVal : false;
+            bool b = value is bool bVal && bVal;
             if (Invert) b = !b;
             return b ? Visibility.Visible : Visibility.Collapsed;
         }
@@ -28,12 +28,12 @@ namespace GALDALIA.Share.Helper.Views
     {
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            bool b = (value is bool bVal) ? bVal : false;
+            bool b = value is bool bVal && bVal;
             return !b;
         }
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            bool b = (value is bool bVal) ? bVal : false;
+            bool b = value is bool bVal && bVal;
             return !b;
         }
     }
