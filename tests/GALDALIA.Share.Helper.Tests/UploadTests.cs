@@ -72,6 +72,7 @@ namespace GALDALIA.Share.Helper.Tests
                 UploadHistoryItem item = await client.UploadAsync(file);
 
                 AssertStored(server, item, "anon.txt", file);
+                Assert.InRange(item.ExpiresAt ?? DateTime.MinValue, DateTime.Now.AddDays(29), DateTime.Now.AddDays(31));
                 Assert.Equal(HttpStatusCode.OK, StandIn.Open(item.ShareUrl));
             }
         }

@@ -66,7 +66,7 @@ namespace GALDALIA.Share.Helper.Services
                     else if (Directory.Exists(path))
                     {
                         var dirInfo = new DirectoryInfo(path);
-                        foreach (var file in dirInfo.EnumerateFiles("*", SearchOption.AllDirectories))
+                        foreach (var file in EnumerateAccessibleFiles(dirInfo))
                         {
                             try
                             {
@@ -120,7 +120,7 @@ namespace GALDALIA.Share.Helper.Services
                     if (Directory.Exists(path))
                     {
                         var dirInfo = new DirectoryInfo(path);
-                        var files = dirInfo.EnumerateFiles("*", SearchOption.AllDirectories).ToList();
+                        var files = EnumerateAccessibleFiles(dirInfo);
                         string parentPath = path.TrimEnd('\\', '/');
                         string topFolderName = string.IsNullOrEmpty(dirInfo.Name) ? "Folder" : dirInfo.Name;
 
@@ -185,7 +185,7 @@ namespace GALDALIA.Share.Helper.Services
                     StatusMessage = "Инициализация раздачи на сервере..."
                 });
 
-                await CreateShareOnServerAsync(apiUrl, shareId, task.Name, totalFilesSize, cancellationToken);
+                string expiration = await CreateShareOnServerAsync(apiUrl, shareId, task.Name, totalFilesSize, cancellationToken);
 
                 // 3. Загружаем файлы параллельно
                 long totalUploadedBytes = 0;
@@ -291,7 +291,7 @@ namespace GALDALIA.Share.Helper.Services
                 string shareUrl = $"{webUrl}/share/{shareId}";
                 AppLogger.Log($"[Upload] SUCCESS: share created {shareUrl}");
 
-                DateTime? expiresAt = CalculateExpirationDate(string.IsNullOrWhiteSpace(settings.DefaultExpiration) ? "30-days" : settings.DefaultExpiration.Trim());
+                DateTime? expiresAt = CalculateExpirationDate(expiration);
 
                 return new UploadHistoryItem
                 {
@@ -336,9 +336,11 @@ namespace GALDALIA.Share.Helper.Services
 
                     int remaining = (int)Math.Min(ChunkSize, fileLength - fileUploadedBytes);
                     int bytesRead = 0;
-                    if (remaining > 0)
+                    while (bytesRead < remaining)
                     {
-                        bytesRead = await fileStream.ReadAsync(buffer, 0, remaining, cancellationToken);
+                        int read = await fileStream.ReadAsync(buffer, bytesRead, remaining - bytesRead, cancellationToken);
+                        if (read == 0) break;
+                        bytesRead += read;
                     }
 
                     byte[] chunkData;
@@ -408,7 +410,7 @@ namespace GALDALIA.Share.Helper.Services
             public List<string> Urls { get; set; }
         }
 
-        private async Task CreateShareOnServerAsync(string apiUrl, string shareId, string name, long sizeBytes, CancellationToken cancellationToken)
+        private async Task<string> CreateShareOnServerAsync(string apiUrl, string shareId, string name, long sizeBytes, CancellationToken cancellationToken)
         {
             string endpoint = $"{apiUrl}/shares";
             
@@ -482,6 +484,7 @@ namespace GALDALIA.Share.Helper.Services
                     throw new Exception($"Не удалось создать раздачу на сервере ({response.StatusCode}): {ExtractErrorMessage(errBody, response.ReasonPhrase)}");
                 }
             }
+            return (string)payload["expiration"];
         }
 
         private async Task<InitUploadResult> InitFileUploadAsync(
@@ -729,6 +732,27 @@ namespace GALDALIA.Share.Helper.Services
         }
 
         // --- ВСПОМОГАТЕЛЬНЫЕ УТИЛИТЫ ---
+
+        /// <summary>
+        /// Все файлы папки и её подпапок; недоступные подпапки пропускаются, а не обрывают обход
+        /// </summary>
+        internal static List<FileInfo> EnumerateAccessibleFiles(DirectoryInfo dir)
+        {
+            var files = new List<FileInfo>();
+            try
+            {
+                files.AddRange(dir.EnumerateFiles());
+                foreach (var subDir in dir.EnumerateDirectories())
+                {
+                    files.AddRange(EnumerateAccessibleFiles(subDir));
+                }
+            }
+            catch (UnauthorizedAccessException ex)
+            {
+                AppLogger.Log($"[Upload] Skip inaccessible folder {dir.FullName}: {ex.Message}");
+            }
+            return files;
+        }
 
         private static DateTime? CalculateExpirationDate(string expiration)
         {

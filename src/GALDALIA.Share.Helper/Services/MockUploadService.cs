@@ -47,7 +47,7 @@ namespace GALDALIA.Share.Helper.Services
                     else if (Directory.Exists(path))
                     {
                         var dir = new DirectoryInfo(path);
-                        foreach (var file in dir.EnumerateFiles("*", SearchOption.AllDirectories))
+                        foreach (var file in HttpUploadService.EnumerateAccessibleFiles(dir))
                         {
                             try
                             {
