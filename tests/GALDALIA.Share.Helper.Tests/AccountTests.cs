@@ -40,7 +40,9 @@ namespace GALDALIA.Share.Helper.Tests
 
                 Assert.True((await client.Auth.LoginAsync("alice@test.local", "password123")).Success);
                 Assert.Equal("alice", client.Auth.CurrentUser.Username);
+                Task<bool> refreshing = client.Auth.TryRefreshSessionAsync();
                 client.Auth.Logout();
+                Assert.False(await refreshing);
                 using (var restarted = new HttpAuthService(client.Settings))
                 {
                     Assert.False(restarted.CurrentUser.IsLoggedIn);

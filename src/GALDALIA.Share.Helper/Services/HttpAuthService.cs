@@ -447,6 +447,7 @@ namespace GALDALIA.Share.Helper.Services
 
                 string apiUrl = GetNormalizedApiBaseUrl();
                 string url = apiUrl + "/auth/token";
+                UserProfile user = _currentUser;
 
                 using (var request = new HttpRequestMessage(HttpMethod.Post, url))
                 {
@@ -459,6 +460,9 @@ namespace GALDALIA.Share.Helper.Services
 
                     HttpResponseMessage response = await _httpClient.SendAsync(request);
                     string responseBody = await response.Content.ReadAsStringAsync();
+
+                    // Пока шёл запрос, пользователь вышел или вошёл заново: ответ относится к прежней сессии
+                    if (user != _currentUser) return false;
 
                     if (response.IsSuccessStatusCode)
                     {
