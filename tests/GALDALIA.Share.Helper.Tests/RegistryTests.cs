@@ -73,6 +73,8 @@ namespace GALDALIA.Share.Helper.Tests
             AppSettings saved = settings.LoadSettings();
             Assert.True(saved.IsContextMenuEnabled);
             Assert.True(saved.IsAutoStartEnabled);
+            vm.ResetDefaultsCommand.Execute(null);
+            Assert.True(settings.LoadSettings().IsAutoStartEnabled);
 
             vm.UninstallContextMenuCommand.Execute(null);
             vm.IsAutoStartActive = false;

@@ -159,7 +159,8 @@ namespace GALDALIA.Share.Helper.ViewModels
             });
             ResetDefaultsCommand = new RelayCommand(() =>
             {
-                Settings = new AppSettings();
+                // Пункт меню и автозапуск остаются как есть: настройки должны это отражать
+                Settings = new AppSettings { IsContextMenuEnabled = _isContextMenuInstalled, IsAutoStartEnabled = _isAutoStartActive };
                 SaveSettings();
                 SaveMessage = "Настройки сброшены к значениям по умолчанию.";
             });
@@ -209,8 +210,9 @@ namespace GALDALIA.Share.Helper.ViewModels
                 {
                     Process.Start(new ProcessStartInfo(baseUrl) { UseShellExecute = true });
                 }
-                catch
+                catch (Exception ex)
                 {
+                    SaveMessage = "Не удалось открыть браузер: " + ex.Message;
                 }
             });
         }
