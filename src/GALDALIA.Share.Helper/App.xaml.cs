@@ -214,7 +214,8 @@ namespace GALDALIA.Share.Helper
                     string baseUrl = _apiService.GetWebBaseUrl();
                     if (!string.IsNullOrEmpty(baseUrl))
                     {
-                        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(baseUrl) { UseShellExecute = true }); } catch { }
+                        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(baseUrl) { UseShellExecute = true }); }
+                        catch (Exception ex) { _trayManager.ShowNotification("BC.Share", "Не удалось открыть браузер: " + ex.Message, System.Windows.Forms.ToolTipIcon.Warning, 3000); }
                     }
                 };
                 _trayManager.ExitRequested += ExitApplication;

@@ -353,10 +353,11 @@ namespace GALDALIA.Share.Helper.ViewModels
             catch (Exception ex)
             {
                 AppLogger.Log("[MainViewModel] Could not copy link: " + ex.Message);
+                ShowNotificationRequested?.Invoke("BC.Share", "Не удалось скопировать ссылку: " + ex.Message);
             }
         }
 
-        private static void OpenLink(string url)
+        private void OpenLink(string url)
         {
             if (string.IsNullOrWhiteSpace(url))
             {
@@ -370,6 +371,7 @@ namespace GALDALIA.Share.Helper.ViewModels
             catch (Exception ex)
             {
                 AppLogger.Log("[MainViewModel] Could not open link: " + ex.Message);
+                ShowNotificationRequested?.Invoke("BC.Share", "Не удалось открыть браузер: " + ex.Message);
             }
         }
 

@@ -219,8 +219,9 @@ namespace GALDALIA.Share.Helper.ViewModels
                         System.Windows.Clipboard.SetText(ShareUrl);
                         SetStatus("Ссылка скопирована в буфер обмена.", false);
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        SetStatus("Не удалось скопировать ссылку: " + ex.Message, true);
                     }
                 });
 
@@ -236,8 +237,9 @@ namespace GALDALIA.Share.Helper.ViewModels
                     {
                         Process.Start(new ProcessStartInfo(ShareUrl) { UseShellExecute = true });
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        SetStatus("Не удалось открыть браузер: " + ex.Message, true);
                     }
                 });
 
