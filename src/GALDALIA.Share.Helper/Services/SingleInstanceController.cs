@@ -74,7 +74,15 @@ namespace GALDALIA.Share.Helper.Services
                         PipeTransmissionMode.Byte,
                         PipeOptions.Asynchronous);
 
-                    await server.WaitForConnectionAsync(token);
+                    try
+                    {
+                        await server.WaitForConnectionAsync(token);
+                    }
+                    catch
+                    {
+                        server.Dispose();
+                        throw;
+                    }
                     
                     // Каждый клиент обрабатывается в отдельной задаче, чтобы не блокировать ожидание новых клиентов
                     _ = ProcessClientConnectionAsync(server, token);
